@@ -523,8 +523,9 @@ namespace dortatia
                 return;
             }
 
-            //是否加入过队列
-            if (Hash_IsSet(imgurl))
+            //是否加入过队列,按解析"./","../"后的地址判断
+            string imgurl1 = ImgUrlReghtml(imgurl);
+            if (Hash_IsSet(imgurl1))
             {
                 return;
             }
@@ -539,7 +540,7 @@ namespace dortatia
             // from the address as it appeared in the page.
             string imgurl2 = imgurl.Substring(imgurl.LastIndexOf("/") + 1);
 
-            imgurl = ImgUrlReghtml(imgurl);
+            imgurl = imgurl1;
             if (ImgTypebl)
             {
                 if (IsRename)
@@ -716,7 +717,7 @@ namespace dortatia
                     return;
                 }
 
-                string imgdiu = FileDirectory + "\\" + imgname;
+                string imgdiu = Path.Combine(FileDirectory, imgname);
 
                 request = (HttpWebRequest)WebRequest.Create(arrs[0]);
                 request.ReadWriteTimeout = 30000;
@@ -1060,6 +1061,9 @@ namespace dortatia
             {
                 // Hashtable.Add throws on a duplicate key.
                 hare.Add(key, value);
+
+                //Hash_Are按"⑴"前的地址记录已加入队列的图片
+                Hash_Are.Add(key.Substring(0, key.IndexOf("⑴")), key);
             }
         }
 
@@ -1101,7 +1105,7 @@ namespace dortatia
            Boolean isset;
            lock (_syncObject)
            {
-               if (hare.ContainsKey(key) == true)
+               if (Hash_Are.ContainsKey(key) == true)
                {
                    isset = true;
                }
