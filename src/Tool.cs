@@ -712,8 +712,8 @@ namespace dortatia
                 // FileDirectory. Names made only of dots or spaces are rejected.
                 if (string.IsNullOrEmpty(imgname) || imgname.Trim('.', ' ').Length == 0)
                 {
-                    ImgCountb++;
-                    ImgCounte++;
+                    Interlocked.Increment(ref ImgCountb);
+                    Interlocked.Increment(ref ImgCounte);
                     return;
                 }
 
@@ -734,8 +734,8 @@ namespace dortatia
                 //不在范围改变图片样式停止本次下载任务
                 if (imglegth < ImgFilelengthmin || imglegth > ImgFilelengthmax)
                 {
-                    ImgCountb++;
-                    ImgCounte++;//下载失败
+                    Interlocked.Increment(ref ImgCountb);
+                    Interlocked.Increment(ref ImgCounte);//下载失败
                     return;
                 }
 
@@ -747,8 +747,8 @@ namespace dortatia
                 // fragment such as "image".
                 if (!Img_str.Contains(contentType))
                 {
-                    ImgCountb++;
-                    ImgCounte++;
+                    Interlocked.Increment(ref ImgCountb);
+                    Interlocked.Increment(ref ImgCounte);
                     return;
                 }
 
@@ -760,7 +760,7 @@ namespace dortatia
             }
             catch (Exception e)
             {
-                ImgCountb++;
+                Interlocked.Increment(ref ImgCountb);
                 // Only exceptions mark status 3 for retry. Size, type and dimension rejections
                 // keep status 2.
                 Hash_Set(imgurl, 3);
@@ -821,8 +821,8 @@ namespace dortatia
                  {
                      if(image.Height>Imgheightmax||image.Height<Imgheightmin)
                      {
-                         ImgCountb++;
-                         ImgCounte++;
+                         Interlocked.Increment(ref ImgCountb);
+                         Interlocked.Increment(ref ImgCounte);
                          return;
                      }
 
@@ -832,8 +832,8 @@ namespace dortatia
                  }
                  else
                  {
-                     ImgCountb++;
-                     ImgCounte++;
+                     Interlocked.Increment(ref ImgCountb);
+                     Interlocked.Increment(ref ImgCounte);
                      return;
                  }
 
@@ -979,9 +979,9 @@ namespace dortatia
 
             imgstart.AutoEvent.Set();
 
-            // Incremented after the event is set, and without a lock, as the final step of each
-            // download.
-            ImgCountc++; 
+            // Incremented after the event is set, as the final step of each download. Several pool
+            // threads finish at once, so the counters are incremented with Interlocked.
+            Interlocked.Increment(ref ImgCountc); 
         }
         /// <summary>
         /// 设置下载失败图片重新下载
