@@ -630,12 +630,13 @@ namespace dortatia
         {
             // Any failure to fetch or decode a page is swallowed, and that page simply contributes
             // no images.
+            WebResponse response = null;
             try
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 request.ReadWriteTimeout = 30000;
                 request.Proxy = null;
-                WebResponse response = request.GetResponse();
+                response = request.GetResponse();
                 Stream sm = response.GetResponseStream();
                 // EncodingStr must be a name Encoding.GetEncoding accepts, or the page is skipped
                 // by the catch.
@@ -649,6 +650,13 @@ namespace dortatia
             }
             catch
             { }
+            finally
+            {
+                if (response != null)
+                {
+                    response.Close();
+                }
+            }
         }
 
         /// <summary>

@@ -58,6 +58,22 @@ namespace dortatia.Tests
         }
 
         [Fact]
+        public void PagesThatCannotBeDecodedAreAllRequested()
+        {
+            using (Server s = new Server())
+            {
+                for (int i = 1; i <= 3; i++)
+                {
+                    s.Page("list_" + i + ".html", "a.png");
+                }
+
+                Run(new StringReader(""), s.Root + "list_{*}.html", NewDir(), "IsPage=true", "PageIndex=1", "PageInterval=1", "PageCount=3", "EncodingStr=none");
+
+                Assert.Equal(new[] { "list_1.html", "list_2.html", "list_3.html" }, s.Requests.OrderBy(r => r));
+            }
+        }
+
+        [Fact]
         public void FailedImageIsSavedAfterRetry()
         {
             using (Server s = new Server())
