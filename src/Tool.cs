@@ -534,7 +534,7 @@ namespace dortatia
             ImgCounts++;
 
             //文件类型
-            string imgtype = imgurl.Substring(imgurl.LastIndexOf(".")).ToLower();
+            string imgtype = imgurl.LastIndexOf(".") < 0 ? "" : imgurl.Substring(imgurl.LastIndexOf(".")).ToLower();
 
             // Captured before ImgUrlReghtml rewrites the address, so the local name always comes
             // from the address as it appeared in the page.

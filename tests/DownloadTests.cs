@@ -23,13 +23,13 @@ namespace dortatia.Tests
                 s.Files["b.png"] = Png(20, 20);
                 s.Files["big.png"] = Png(300, 300);
                 s.Files["c.gif"] = Png(10, 10);
-                s.Page("p.html", "a.png", "b.png", "big.png", "missing.png", "c.gif", "a.png", "b.png");
+                s.Page("p.html", "data:image/gif;base64,R0lGODlhAQABAAAAACw=", "a.png", "b.png", "big.png", "missing.png", "c.gif", "a.png", "b.png");
                 string dir = NewDir();
 
                 string output = Run(new StringReader(""), s.Root + "p.html", dir);
 
                 Assert.Equal(new[] { "a.png", "b.png" }, Files(dir));
-                Assert.Contains("共处理5张图片,筛选3张图片,成功下载2图片,下载失败1图片", output);
+                Assert.Contains("共处理6张图片,筛选3张图片,成功下载2图片,下载失败1图片", output);
                 Assert.Contains("下载图片失败", output);
                 Assert.Contains("已完成3", output);
                 Assert.Equal(new[] { "a.png", "b.png", "big.png", "missing.png", "p.html" }, s.Requests.OrderBy(r => r));
@@ -185,7 +185,7 @@ namespace dortatia.Tests
 
             public void Page(string name, params string[] images)
             {
-                Files[name] = System.Text.Encoding.UTF8.GetBytes(string.Concat(images.Select(i => "<img src=\"" + Root + i + "\">")));
+                Files[name] = System.Text.Encoding.UTF8.GetBytes(string.Concat(images.Select(i => "<img src=\"" + (i.Contains(":") ? i : Root + i) + "\">")));
             }
 
             private void Serve()
