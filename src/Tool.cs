@@ -476,7 +476,7 @@ namespace dortatia
         /// </summary>
         public string ImgUrlReghtml(string imgurl)
         {
-            string ISexit = "";
+            string reghtml = "";
             //是否匹配到切割字符
             foreach (string ss in imgreghtml)
             {
@@ -484,20 +484,20 @@ namespace dortatia
                 // imgreghtml wins, so "../" takes priority over "./", which it contains.
                 if (imgurl.IndexOf(ss) > 0)
                 {
-                    ISexit = ss;
+                    reghtml = ss;
                 }
             }
 
-            if (!string.IsNullOrEmpty(ISexit))
+            if (!string.IsNullOrEmpty(reghtml))
             {
                 // One path segment is removed per character beyond the first. "./" removes 1 and
                 // "../" removes 2, because the text before the pattern still ends with "/".
-                int lastindex = (ISexit.Length-1);
+                int lastindex = (reghtml.Length-1);
                 //取切割字符前面的地址
-                string imgnamestart = imgurl.Substring(0,imgurl.IndexOf(ISexit));
+                string imgnamestart = imgurl.Substring(0,imgurl.IndexOf(reghtml));
 
                 //取切割字符后面的地址
-                string imgnameend = imgurl.Substring(imgurl.IndexOf(ISexit)+ISexit.Length,imgurl.Length-imgurl.IndexOf(ISexit)-ISexit.Length);
+                string imgnameend = imgurl.Substring(imgurl.IndexOf(reghtml)+reghtml.Length,imgurl.Length-imgurl.IndexOf(reghtml)-reghtml.Length);
 
                 while (lastindex>0)
                 {
@@ -524,8 +524,8 @@ namespace dortatia
             }
 
             //是否加入过队列,按解析"./","../"后的地址判断
-            string imgurl1 = ImgUrlReghtml(imgurl);
-            if (Hash_IsSet(imgurl1))
+            string imgurlresolved = ImgUrlReghtml(imgurl);
+            if (Hash_IsSet(imgurlresolved))
             {
                 return;
             }
@@ -538,9 +538,9 @@ namespace dortatia
 
             // Captured before ImgUrlReghtml rewrites the address, so the local name always comes
             // from the address as it appeared in the page.
-            string imgurl2 = imgurl.Substring(imgurl.LastIndexOf("/") + 1);
+            string imgname = imgurl.Substring(imgurl.LastIndexOf("/") + 1);
 
-            imgurl = imgurl1;
+            imgurl = imgurlresolved;
             if (ImgTypebl)
             {
                 if (IsRename)
@@ -552,7 +552,7 @@ namespace dortatia
                 }
                 else
                 {
-                    imgurl = imgurl + "⑴" + imgurl2;
+                    imgurl = imgurl + "⑴" + imgname;
                 }
             }
             else
@@ -565,7 +565,7 @@ namespace dortatia
                     }
                     else
                     {
-                        imgurl = imgurl + "⑴" + imgurl2;
+                        imgurl = imgurl + "⑴" + imgname;
                     }
                 }
             }
@@ -725,7 +725,7 @@ namespace dortatia
                     return;
                 }
 
-                string imgdiu = Path.Combine(FileDirectory, imgname);
+                string imgpathlocal = Path.Combine(FileDirectory, imgname);
 
                 request = (HttpWebRequest)WebRequest.Create(arrs[0]);
                 request.ReadWriteTimeout = 30000;
@@ -737,10 +737,10 @@ namespace dortatia
 
                 dseventhandlerLog("判断文件大小:" + imgurl);
                 //判断文件大小
-                long imglegth = response.ContentLength/1024;
+                long imglength = response.ContentLength/1024;
 
                 //不在范围改变图片样式停止本次下载任务
-                if (imglegth < ImgFilelengthmin || imglegth > ImgFilelengthmax)
+                if (imglength < ImgFilelengthmin || imglength > ImgFilelengthmax)
                 {
                     Interlocked.Increment(ref ImgCountb);
                     Interlocked.Increment(ref ImgCounte);//下载失败
@@ -763,7 +763,7 @@ namespace dortatia
                 sm = response.GetResponseStream();
 
                 // The stream is closed by ImgSize_Save as well as in the finally below.
-                ImgSize_Save(sm, arrs[0].ToString(), imgdiu, imgurl);
+                ImgSize_Save(sm, arrs[0].ToString(), imgpathlocal, imgurl);
 
             }
             catch (Exception e)
