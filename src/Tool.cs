@@ -425,7 +425,7 @@ namespace dortatia
                 _ImgStart = value;
                 // Setting true starts the monitor asynchronously. Setting false only stops the
                 // polling loops, and in-flight downloads still finish.
-                if (value == true)
+                if (value)
                 {
                     ImgDownStop = true;
 
@@ -450,7 +450,7 @@ namespace dortatia
             // ImgCountc reaches 10.
             while (ImgCountc != ImgCount || ImgCountc != ImgCountd)
             {
-                if (ImgCountc == ImgCountd && _ImgStart == false)
+                if (ImgCountc == ImgCountd && !_ImgStart)
                 {
                     break;
                 }
@@ -468,7 +468,7 @@ namespace dortatia
         /// </summary>
         public string ImgNamestr(string imgtype)
         {
-            return (NamePrefix + ImgCount + imgtype).ToString();
+            return NamePrefix + ImgCount + imgtype;
         }
 
         /// <summary>
@@ -646,7 +646,6 @@ namespace dortatia
                     HtmlJudge(reader.ReadToEnd());
                 }
                 sm.Dispose();
-                response.Close();
             }
             catch
             { }
@@ -703,7 +702,7 @@ namespace dortatia
         /// </summary>
         public void DownloadImg(string imgurl)
         {
-            dseventhandlerLog("下载图片" + imgurl+System.DateTime.Now.ToString());
+            dseventhandlerLog("下载图片" + imgurl+DateTime.Now.ToString());
 
 
             string[] arrs = imgurl.Split(new char[] { '⑴' });
@@ -763,7 +762,7 @@ namespace dortatia
                 sm = response.GetResponseStream();
 
                 // The stream is closed by ImgSize_Save as well as in the finally below.
-                ImgSize_Save(sm, arrs[0].ToString(), imgpathlocal, imgurl);
+                ImgSize_Save(sm, arrs[0], imgpathlocal, imgurl);
 
             }
             catch (Exception e)
@@ -814,7 +813,7 @@ namespace dortatia
                 ms = new MemoryStream();
                 // The body is copied into memory first because Image.FromStream needs a seekable
                 // stream, and a network stream is not seekable.
-                while ((count = reader.Read(buffer, 0, 512)) != 0)
+                while ((count = reader.Read(buffer, 0, buffer.Length)) != 0)
                 {
                     ms.Write(buffer, 0, count);
                 }
@@ -998,9 +997,9 @@ namespace dortatia
         {
             // Enumerates hs without taking _syncObject, so it should run only when no downloads
             // are active.
-            foreach (System.Collections.DictionaryEntry de in hs)
+            foreach (DictionaryEntry de in hs)
             {
-                if (int.Parse(de.Value.ToString())==3)
+                if ((int)de.Value==3)
                 {
                     q.Enqueue(de.Key.ToString());
                 }
@@ -1113,7 +1112,7 @@ namespace dortatia
            Boolean isset;
            lock (_syncObject)
            {
-               if (Hash_Are.ContainsKey(key) == true)
+               if (Hash_Are.ContainsKey(key))
                {
                    isset = true;
                }
