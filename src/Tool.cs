@@ -253,12 +253,12 @@ namespace dortatia
         public int ImgCounts = 0;
 
         /// <summary>
-        /// 过滤图片
+        /// 过滤及下载失败图片
         /// </summary>
         public int ImgCountb = 0;
 
         /// <summary>
-        /// 下载失败图片
+        /// 过滤图片
         /// </summary>
         public int ImgCounte = 0;
 
@@ -268,7 +268,7 @@ namespace dortatia
         public int ImgCountc = 0;
 
         /// <summary>
-        /// 上镜图片
+        /// 已分配线程下载的图片
         /// </summary>
         public int ImgCountd = 0;
 
@@ -742,7 +742,7 @@ namespace dortatia
                 if (imglength < ImgFilelengthmin || imglength > ImgFilelengthmax)
                 {
                     Interlocked.Increment(ref ImgCountb);
-                    Interlocked.Increment(ref ImgCounte);//下载失败
+                    Interlocked.Increment(ref ImgCounte);
                     return;
                 }
 
@@ -768,8 +768,7 @@ namespace dortatia
             catch (Exception e)
             {
                 Interlocked.Increment(ref ImgCountb);
-                // Only exceptions mark status 3 for retry. Size, type and dimension rejections
-                // keep status 2.
+                // Only exceptions mark status 3 for retry. Size and type rejections keep status 2.
                 Hash_Set(imgurl, 3);
                 dseventhandlerLog("下载图片失败" + imgurl + e.Message);
                 return;
@@ -793,8 +792,8 @@ namespace dortatia
                 }
             }
 
-            // Also reached after the early returns for rejections, because those returns exit
-            // before this line. Only the normal path, including dimension rejections, marks 1.
+            // Not reached after the early returns for rejections above. Only the normal path,
+            // including dimension rejections, marks 1.
             Hash_Set(imgurl, 1);
         }
 
@@ -877,8 +876,8 @@ namespace dortatia
             // and stops after the page scan ends and the queue stays empty for 500 ms.
             while (ImgStart)
             {
-                int workthreadnumb;//工作线程数
-                int intthreadnumb;//活动线程数
+                int workthreadnumb;//可用工作线程数
+                int intthreadnumb;//可用完成端口线程数
                 ThreadPool.GetAvailableThreads(out workthreadnumb, out intthreadnumb);
 
                 if (Queue_Count != 0)//程序还没执行完
@@ -922,8 +921,8 @@ namespace dortatia
         {
             while (ImgStart)
             {
-                int workthreadnumb;//工作线程数
-                int intthreadnumb;//活动线程数
+                int workthreadnumb;//可用工作线程数
+                int intthreadnumb;//可用完成端口线程数
                 ThreadPool.GetAvailableThreads(out workthreadnumb, out intthreadnumb);
                     int ThreadNumb = Queue_Count;
 
